@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net;
 using System.Runtime.InteropServices;
@@ -36,6 +37,12 @@ namespace netstatNET
                 Marshal.FreeHGlobal(buffer);
                 buffer = Marshal.AllocHGlobal(len);
             }
+            // One snapshot of the processes serves every row.
+            Dictionary<int, string> names = new Dictionary<int, string>();
+            foreach (Process p in Process.GetProcesses())
+            {
+                names[p.Id] = p.ProcessName;
+            }
             int count = Marshal.ReadInt32(buffer);
             statTCPROW_NET[] table = new statTCPROW_NET[Math.Max(count, 1)];
             for (int i = 0; i < count; i++)
@@ -48,14 +55,8 @@ namespace netstatNET
                 table[i].RemoteAddr = new IPAddress((uint)Marshal.ReadInt32(buffer, row + 12)).ToString();
                 table[i].RemotePort = Marshal.ReadByte(buffer, row + 16) << 8 | Marshal.ReadByte(buffer, row + 17);
                 table[i].PID = Marshal.ReadInt32(buffer, row + 20);
-                try
-                {
-                    table[i].ProcessName = Process.GetProcessById(table[i].PID).ProcessName;
-                }
-                catch (Exception)
-                {
-                    table[i].ProcessName = "";
-                }
+                string name;
+                table[i].ProcessName = names.TryGetValue(table[i].PID, out name) ? name : "";
             }
             return table;
         }
