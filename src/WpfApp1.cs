@@ -34,9 +34,6 @@ namespace WpfApp1
 
 
             net = new netstatNET.netstatNET();
-
-
-            net = new netstatNET.netstatNET();
             tcptable = net.getstat_tcp();
             // The row count is read from the size field of the first element, so the returned
             // table must hold at least one entry.
