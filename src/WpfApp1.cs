@@ -1,4 +1,3 @@
-using System.Net.WebSockets;
 using System.Windows;
 using System.Windows.Controls;
 using netstatNET;
